@@ -16,6 +16,9 @@ namespace CloudFileTransferService.Model
         CompletedWithErrors = 11,
         Deleted = 12,
         Interrupted = 13,
-        ReadyToProcess = 14
+        ReadyToProcess = 14,
+        // The names under which the transfer jobs report their end states.
+        Succeeded = Completed,
+        ErrorWhileProcessing = CompletedWithErrors
     }
 }

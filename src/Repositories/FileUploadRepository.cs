@@ -40,8 +40,8 @@ namespace CloudFileTransferService.Repositories
         private bool _isBackupRestoreRequest;
         private int _partSizeForAwsUploadandDownLoadInMB;
         public S3ParallelDownloadService _s3ParallelDownload;
-        private List<string> extensionList = new () { ".ad", ".E" };
-        private readonly string partSizeMetadataKey = "part-size-mb";
+        internal static readonly List<string> extensionList = new () { ".ad", ".E" };
+        internal const string partSizeMetadataKey = "part-size-mb";
         private long _lastUpdateTicks;
         const string kernel32 = "kernel32.dll";
         const string GetDiskFreeSpaceExA = "GetDiskFreeSpaceEx";
@@ -1468,7 +1468,7 @@ namespace CloudFileTransferService.Repositories
         /// </summary>
         /// <param name="data"></param>
         /// <returns></returns>
-        private string CalculateMD5(byte[] data)
+        internal static string CalculateMD5(byte[] data)
         {
             using (var md5 = MD5.Create())
             {
@@ -1483,7 +1483,7 @@ namespace CloudFileTransferService.Repositories
         /// three parts give a value ending in "-3". Parts are hashed in part-number order because
         /// the dictionary order is not guaranteed.
         /// </summary>
-        private static string CalculateExpectedETag(Dictionary<int, string> partMD5s)
+        internal static string CalculateExpectedETag(Dictionary<int, string> partMD5s)
         {
             // Sort parts by part number
             var sortedPartMD5s = partMD5s.OrderBy(p => p.Key).Select(part =>

@@ -78,20 +78,8 @@ namespace CloudFileTransferService.Services
                     cancellationToken.ThrowIfCancellationRequested();
                     try
                     {
-                        string myFolder = "", localFilePath = "";
-                        if (!_isBackupRestoreRequest)
-                        {
-                            var mergedResponse = getRequest.Key.Replace("/", @"\");
-                            string pathFromS3 = GetLastPathFromPrefix(_key, mergedResponse);
-                            localFilePath = Path.Combine(_downloadPath, pathFromS3);
-                            myFolder = Path.GetDirectoryName(localFilePath);
-                        }
-                        else
-                        {
-                            var s3Path = getRequest.Key.StartsWith(_key) ? getRequest.Key.Replace(_key, "").TrimStart('/') : getRequest.Key;
-                            localFilePath = Path.Combine(_downloadPath, s3Path.Replace("/", @"\"));
-                            myFolder = Path.GetDirectoryName(localFilePath);
-                        }
+                        string localFilePath = GetLocalFilePath(_downloadPath, _key, getRequest.Key, _isBackupRestoreRequest);
+                        string myFolder = Path.GetDirectoryName(localFilePath);
                         // Create directory for files if it doesnot exists
                         if (!Directory.Exists(myFolder))
                         {
@@ -274,7 +262,22 @@ namespace CloudFileTransferService.Services
                 throw;
             }
         }
-        private static string GetLastPathFromPrefix(string prefix, string pathFromS3)
+        /// <summary>
+        /// Where an object under the item's key prefix is written in the download folder.
+        /// </summary>
+        internal static string GetLocalFilePath(string downloadPath, string prefix, string key, bool isBackupRestoreRequest)
+        {
+            if (!isBackupRestoreRequest)
+            {
+                var mergedResponse = key.Replace("/", @"\");
+                string pathFromS3 = GetLastPathFromPrefix(prefix, mergedResponse);
+                return Path.Combine(downloadPath, pathFromS3);
+            }
+            var s3Path = key.StartsWith(prefix) ? key.Replace(prefix, "").TrimStart('/') : key;
+            return Path.Combine(downloadPath, s3Path.Replace("/", @"\"));
+        }
+
+        internal static string GetLastPathFromPrefix(string prefix, string pathFromS3)
         {
             if (string.IsNullOrEmpty(prefix))
                 return pathFromS3;
