@@ -89,22 +89,25 @@ namespace CloudFileTransferService.Tests
                 .ToList();
         }
 
+        public static async Task WaitUntil(Func<bool> condition)
+        {
+            for (int attempt = 0; attempt < 300 && !condition(); attempt++)
+            {
+                await Task.Delay(200);
+            }
+            Assert.True(condition(), "Timed out waiting.");
+        }
+
         /// <summary>
         /// Waits for the job's end state, the first state other than InProgress that it posts.
         /// </summary>
         public static async Task<JobState> FinalState(long jobId)
         {
-            for (var waited = TimeSpan.Zero; waited < TimeSpan.FromSeconds(60); waited += TimeSpan.FromMilliseconds(200))
-            {
-                var final = Posts($"/uploadprogress/{jobId}/").Select(post => (JobState)long.Parse(((string)post["path"]!).Split('/')[^1]))
-                    .FirstOrDefault(state => state != JobState.InProgress);
-                if (final != JobState.Unknown)
-                {
-                    return final;
-                }
-                await Task.Delay(200);
-            }
-            throw new TimeoutException($"The job {jobId} posted no end state.");
+            var final = JobState.Unknown;
+            await WaitUntil(() => (final = Posts($"/uploadprogress/{jobId}/")
+                .Select(post => (JobState)long.Parse(((string)post["path"]!).Split('/')[^1]))
+                .FirstOrDefault(state => state != JobState.InProgress)) != JobState.Unknown);
+            return final;
         }
 
         /// <summary>
