@@ -388,13 +388,21 @@ namespace CloudFileTransferService.Repositories
         {
             if (!string.IsNullOrEmpty(uploadId))
             {
-                await s3FileTransferContext.Client.AbortMultipartUploadAsync(
-                    new AbortMultipartUploadRequest
-                    {
-                        BucketName = s3FileTransferContext.BucketName,
-                        Key = s3FileTransferContext.KeyName,
-                        UploadId = uploadId
-                    });
+                // Nothing awaits this method, so a failed abort is logged here rather than thrown.
+                try
+                {
+                    await s3FileTransferContext.Client.AbortMultipartUploadAsync(
+                        new AbortMultipartUploadRequest
+                        {
+                            BucketName = s3FileTransferContext.BucketName,
+                            Key = s3FileTransferContext.KeyName,
+                            UploadId = uploadId
+                        });
+                }
+                catch (Exception ex)
+                {
+                    _logger.LogError(ex, $"JobID : {s3FileTransferContext.Request.JobId} Error on aborting the upload of the key :{s3FileTransferContext.KeyName}");
+                }
             }
         }
         /// <summary>
@@ -617,7 +625,8 @@ namespace CloudFileTransferService.Repositories
             int partNumber = 1;
 
             //EX: File size 1GB, part size 5 MB, total parts = 205, loop run 205 times.
-            while (bytesToSkip < fileInfo.Length)
+            // An empty file still gets one empty part, so that its upload can be completed.
+            while (bytesToSkip < fileInfo.Length || partNumber == 1)
             {
                 // The last part takes only the bytes that remain. For example, in a 12 MB file
                 // with 5 MB parts, part 3 is 2 MB.
@@ -635,7 +644,7 @@ namespace CloudFileTransferService.Repositories
                     FilePosition = bytesToSkip
                 };
                 //bytesToSkip will move to the next part to continue uploading
-                uploadRequest.StreamTransferProgress += async (obj, e) => await UploadProgressHandler(s3FileTransferState, s3FileTransferContext, e, partNumber);
+                uploadRequest.StreamTransferProgress += async (obj, e) => await UploadProgressHandler(s3FileTransferState, s3FileTransferContext, e, uploadRequest.PartNumber);
                 // Moves the file offset to the start of the next part.
                 bytesToSkip += totalRestBytesToUpload;
                 uploadRequests.Add(uploadRequest);
@@ -1330,11 +1339,9 @@ namespace CloudFileTransferService.Repositories
                 basicProfile.Region = RegionEndpoint.GetBySystemName(config.Region);
             }
 
-            NetSDKCredentialsFile netSDKFile = new NetSDKCredentialsFile();
-            // Registers the profile under the fixed name basic_profile in the SDK credential
-            // store, replacing whatever was there, and reads it back to obtain credentials.
-            netSDKFile.RegisterProfile(basicProfile);
-            if (netSDKFile.TryGetProfile("basic_profile", out var profile1) && AWSCredentialsFactory.TryGetAWSCredentials(profile1, netSDKFile, out var credentials))
+            // The credentials come from this job's profile in memory: it is not registered in the
+            // SDK credential store, which every job would share under the same name.
+            if (AWSCredentialsFactory.TryGetAWSCredentials(basicProfile, null, out var credentials))
             {
                 if (config.IsPrivateCloud)
                 {

@@ -51,7 +51,8 @@ namespace CloudFileTransferService.Services
             var buffer = new byte[partSize];
             using var file = File.OpenRead(filePath);
             int bytesRead;
-            while ((bytesRead = file.ReadAtLeast(buffer, partSize, throwOnEndOfStream: false)) > 0)
+            // An empty file was uploaded as one empty part.
+            while ((bytesRead = file.ReadAtLeast(buffer, partSize, throwOnEndOfStream: false)) > 0 || partMD5s.Count == 0)
             {
                 partMD5s[partMD5s.Count + 1] = FileUploadRepository.CalculateMD5(buffer[..bytesRead]);
             }

@@ -151,6 +151,8 @@ namespace CloudFileTransferService.Services
                     catch (Exception ex)
                     {
                         _logger.LogError($"Error setting file length: {ex.Message}");
+                        // The stream holds the file without sharing: it is closed before the delete.
+                        fileStream.Dispose();
                         if (File.Exists(tempFile))
                         {
                             File.Delete(tempFile);

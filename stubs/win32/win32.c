@@ -1,5 +1,5 @@
 /*
- * Stand-in for the two Windows libraries that the service calls, for running it off Windows.
+ * Stand-in for the two Windows libraries that the service and its tests call, for running off Windows.
  * Built twice, as libkernel32.dll.so and libCrypt32.dll.so: the names that .NET probes for
  * "kernel32.dll" and "Crypt32.dll".
  *  - kernel32's GetDiskFreeSpaceEx, which FileUploadRepository asks before a download, answered

@@ -71,7 +71,7 @@ namespace CloudFileTransferService.Tests
                 jobParams.IsReadyforLocalServiceProcess = true;
                 jobParams.uploadRequestS3 = new UploadRequestS3
                 {
-                    aWSS3Config = new AWSS3Config { IsPrivateCloud = true, Region = S3Url, ForcePathStyle = true, ClientKey = "any", ClientSecret = "any" },
+                    aWSS3Config = new AWSS3Config { IsPrivateCloud = true, Region = S3Url, ForcePathStyle = true, ClientKey = "any", ClientSecret = $"secret-{jobId}" },
                     listUploadAWSRequest = items.ToList()
                 };
                 File.WriteAllText(Path.Combine(JobServerData, $"{jobId}.json"), JsonConvert.SerializeObject(jobParams));

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
+using Amazon.Runtime.CredentialManagement;
 using CloudFileTransferService.Model;
 using CloudFileTransferService.State;
 using Microsoft.Extensions.DependencyInjection;
@@ -25,13 +26,14 @@ namespace CloudFileTransferService.Tests
         }
 
         [Fact]
-        public async Task An_upload_job_puts_its_file_and_folder_in_the_bucket_with_verified_etags()
+        public async Task An_upload_job_puts_its_file_and_folder_in_the_bucket_with_verified_etags_and_keeps_no_credentials()
         {
             string bucket = await NewBucket(), local = NewFolder();
             long jobId = NewJobId();
             var big = WriteFile(Path.Combine(local, "big.bin"), 6 * 1024 * 1024 + 100);
             var top = WriteFile(Path.Combine(local, "folder", "top.txt"), 10);
             var nested = WriteFile(Path.Combine(local, "folder", "sub", "nested.txt"), 20);
+            WriteFile(Path.Combine(local, "folder", "empty.txt"), 0);
 
             var response = await Submit(_service, "api/StartAWSUpload", jobId, new UploadToAwsS3Parms(),
                 new UploadAWSRequest { BucketName = bucket, Path = Path.Combine(local, "big.bin"), KeyName = "case/big.bin" },
@@ -40,14 +42,16 @@ namespace CloudFileTransferService.Tests
             Assert.Equal(HttpStatusCode.Accepted, response.StatusCode);
             Assert.Equal(JobState.Succeeded, await FinalState(jobId));
             var objects = await Objects(bucket);
-            Assert.Equal(new[] { "case/big.bin", "case/folder/sub/nested.txt", "case/folder/top.txt" }, objects.Keys.Order());
+            Assert.Equal(new[] { "case/big.bin", "case/folder/empty.txt", "case/folder/sub/nested.txt", "case/folder/top.txt" }, objects.Keys.Order());
             Assert.Equal(big, objects["case/big.bin"]);
             Assert.Equal(top, objects["case/folder/top.txt"]);
             Assert.Equal(nested, objects["case/folder/sub/nested.txt"]);
+            Assert.Empty(objects["case/folder/empty.txt"]);
             var eTags = LastProgress(jobId).ETagForAllFiles;
-            Assert.Equal(3, eTags.Count);
+            Assert.Equal(4, eTags.Count);
             Assert.All(eTags, eTag => Assert.True(eTag.IsHashVerified && eTag.EtagCalculatedForTheFile == eTag.EtagFromAWSForTheFile));
             Assert.Equal(2, Posts($"/activitylogcapture/{jobId}/").Count);
+            Assert.DoesNotContain(new NetSDKCredentialsFile().ListProfiles(), profile => profile.Options.SecretKey == $"secret-{jobId}");
         }
 
         [Fact]
