@@ -321,17 +321,17 @@ namespace CloudFileTransferService.Repositories
         private async Task UploadFileParallel(S3FileTransferContext s3FileTransferContext, FileUploadRequest request
             , string uploadIdInfo = "")
         {
-            var uploadedSizeShouldbe = GetTotalPartsAndPartSizeInBytes(s3FileTransferContext);
-            int totalParts = uploadedSizeShouldbe.Item1;
-            int partSizeinBytes = uploadedSizeShouldbe.Item2;
+            var partSizeAndTotalParts = GetPartSizeInBytesAndTotalParts(s3FileTransferContext);
+            int partSizeinBytes = partSizeAndTotalParts.Item1;
+            int totalParts = partSizeAndTotalParts.Item2;
 
             // Stays empty until initiation succeeds. AbortMultipartUpload skips an empty ID, so a
             // failure during initiation sends no abort.
             string uploadId = "";
             S3FileTransferState s3FileTransferState = new S3FileTransferState(
                 s3FileTransferContext.AWSProgress.BytesTransferred,
-                totalParts,
                 partSizeinBytes,
+                totalParts,
                 new List<PartETag>());
 
             try
@@ -362,7 +362,7 @@ namespace CloudFileTransferService.Repositories
         /// Calculates the appropriate part size in bytes and total number of parts for a multipart upload based on the file size.
         /// </summary>
         /// <param name="s3FileTransferContext"></param>
-        private (int,int) GetTotalPartsAndPartSizeInBytes(S3FileTransferContext s3FileTransferContext)
+        private (int,int) GetPartSizeInBytesAndTotalParts(S3FileTransferContext s3FileTransferContext)
         {
             //Get file info from the file path
             FileInfo fileInfo = new FileInfo(s3FileTransferContext.FilePath);
