@@ -124,7 +124,6 @@ namespace CloudFileTransferService.Repositories
                     _segmentFileHandler.AddSegmentsToUploadRequestS3(jobParams);
                 }
 
-                UploadRequestS3 uploadRequest = jobParams.uploadRequestS3;
                 await UploadToAws(jobParams, request);
             }
             catch (OperationCanceledException oce)
@@ -617,7 +616,6 @@ namespace CloudFileTransferService.Repositories
         /// <returns></returns>
         private List<UploadPartRequest> CreateMultipartAWSRequests(S3FileTransferContext s3FileTransferContext, S3FileTransferState s3FileTransferState, string uploadId)
         {
-            HashSet<int> uploadedParts = new HashSet<int>();
             var uploadRequests = new List<UploadPartRequest>();
             FileInfo fileInfo = new FileInfo(s3FileTransferContext.FilePath);
             long bytesToSkip = 0;
@@ -1063,7 +1061,7 @@ namespace CloudFileTransferService.Repositories
         private void LogDownloadProgress(FileUploadRequest _request)
         {
             _logger.LogInformation($"JobID : {_request.JobId} , CurrentFilr :{_qviewCloudImport.AwsCopyProgress.FileName} , TotalBytes : {_qviewCloudImport.AwsCopyProgress.TotalBytes} " +
-                $",BytesTransfered: {_qviewCloudImport.AwsCopyProgress.BytesTransferred} , Percent : {(double)_qviewCloudImport.AwsCopyProgress.BytesTransferred / _qviewCloudImport.AwsCopyProgress.TotalBytes}");
+                $",BytesTransfered: {_qviewCloudImport.AwsCopyProgress.BytesTransferred} , Percent : {_qviewCloudImport.AwsCopyProgress.BytesTransferred / _qviewCloudImport.AwsCopyProgress.TotalBytes}");
 
         }
 
@@ -1309,7 +1307,7 @@ namespace CloudFileTransferService.Repositories
             }
 
             // a failed capture is ignored
-            var response = await client.PostAsJsonAsync(
+            await client.PostAsJsonAsync(
                 progressApiUrl + $"activitylogcapture/{jobId}/{index}",
                 _genericJobResult);
         }

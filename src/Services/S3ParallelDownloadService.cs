@@ -167,7 +167,7 @@ namespace CloudFileTransferService.Services
                         MaxDegreeOfParallelism = this.MaxDegreeOfParallelism 
                     };
 
-                    Parallel.For((long)0, totalParts, parallelOptions, partNumber =>
+                    Parallel.For(0, totalParts, parallelOptions, partNumber =>
                     {
                         try
                         {
