@@ -488,7 +488,7 @@ namespace CloudFileTransferService.Repositories
         /// </summary>
         private List<PartETag> GetUploadedParts(S3FileTransferContext s3FileTransferContext, string uploadId)
         {
-            ListPartsRequest newPartUploadRequest = new ListPartsRequest
+            ListPartsRequest listPartsRequest = new ListPartsRequest
             {
                 BucketName = s3FileTransferContext.BucketName,
                 Key = s3FileTransferContext.KeyName,
@@ -498,11 +498,11 @@ namespace CloudFileTransferService.Repositories
             ListPartsResponse listPartsresponse = new ListPartsResponse();
             do
             {
-                listPartsresponse = s3FileTransferContext.Client.ListPartsAsync(newPartUploadRequest).Result;
+                listPartsresponse = s3FileTransferContext.Client.ListPartsAsync(listPartsRequest).Result;
                 finalListPartsresponse.Parts.AddRange(listPartsresponse.Parts);
                 // ListParts returns a limited page. The marker moves the next request past the
                 // parts already read, and the loop ends when the response is no longer truncated.
-                newPartUploadRequest.PartNumberMarker = listPartsresponse.NextPartNumberMarker.ToString();
+                listPartsRequest.PartNumberMarker = listPartsresponse.NextPartNumberMarker.ToString();
 
             } while (listPartsresponse.IsTruncated == true);
 
@@ -938,8 +938,8 @@ namespace CloudFileTransferService.Repositories
                 _stoppingToken.ThrowIfCancellationRequested();
                 // Lists everything under the key prefix so that every downloaded object is
                 // checked, not only the top-level key.
-                var _downloaded_s3Objects = ListObject(downloadParams.BucketName, downloadParams.KeyName, client).GetAwaiter().GetResult();
-                S3FileIntegrityValidator.ValidateAllDownloadedS3Files(_downloaded_s3Objects, downloadParams.BucketName, localDir, downloadParams.KeyName, _isBackupRestoreRequest,
+                var downloadedS3Objects = ListObject(downloadParams.BucketName, downloadParams.KeyName, client).GetAwaiter().GetResult();
+                S3FileIntegrityValidator.ValidateAllDownloadedS3Files(downloadedS3Objects, downloadParams.BucketName, localDir, downloadParams.KeyName, _isBackupRestoreRequest,
                     _qviewCloudImport.AwsCopyProgress, client, _logger);
             }
             return hasErrors;
@@ -959,7 +959,7 @@ namespace CloudFileTransferService.Repositories
             TransferUtility directoryTransferUtility = new TransferUtility(client);
             // For directory downloads, you specify a local directory and an S3 prefix (object key prefix). 
             // Files are written to the local file system directory only if an object with the specified prefix exists in the bucket.
-            var request1 = new TransferUtilityDownloadDirectoryRequest
+            var downloadDirectoryRequest = new TransferUtilityDownloadDirectoryRequest
             {
                 BucketName = downloadParams.BucketName,
                 LocalDirectory = GetFolderDownloadPath(downloadParams.KeyName, localDir),
@@ -967,7 +967,7 @@ namespace CloudFileTransferService.Repositories
             };
 
             DateTime lastEventTime = DateTime.Now;
-            request1.DownloadedDirectoryProgressEvent += (obj, e) =>
+            downloadDirectoryRequest.DownloadedDirectoryProgressEvent += (obj, e) =>
             {
                 // Throttled to one update every five seconds. The completion flag stops late
                 // events from reporting after the download returns.
@@ -981,7 +981,7 @@ namespace CloudFileTransferService.Repositories
                     UpdateProgress(_request, (int)JobState.InProgress).GetAwaiter().GetResult();
                 }
             };
-            directoryTransferUtility.DownloadDirectoryAsync(request1, _stoppingToken).GetAwaiter().GetResult();
+            directoryTransferUtility.DownloadDirectoryAsync(downloadDirectoryRequest, _stoppingToken).GetAwaiter().GetResult();
             isDownloadComplete = true;
         }
 
@@ -998,14 +998,14 @@ namespace CloudFileTransferService.Repositories
             bool isDownloadComplete = false;
             // For file downloads, you specify a local directory and an S3 object key.
             // The code downloads the object to the specified directory.
-            var request1 = new TransferUtilityDownloadRequest()
+            var downloadRequest = new TransferUtilityDownloadRequest()
             {
                 BucketName = downloadParams.BucketName,
                 FilePath = Path.Combine(localDir, Path.GetFileName(downloadParams.KeyName)),
                 Key = downloadParams.KeyName
             };
             DateTime lastEventTime = DateTime.Now;
-            request1.WriteObjectProgressEvent += (obj, e) =>
+            downloadRequest.WriteObjectProgressEvent += (obj, e) =>
             {
                 if (DateTime.Now.Subtract(lastEventTime).TotalSeconds > 5 && !isDownloadComplete)
                 {
@@ -1016,7 +1016,7 @@ namespace CloudFileTransferService.Repositories
                     UpdateProgress(_request, (int)JobState.InProgress).GetAwaiter().GetResult();
                 }
             };
-            fileTransferUtility.DownloadAsync(request1, _stoppingToken).GetAwaiter().GetResult();
+            fileTransferUtility.DownloadAsync(downloadRequest, _stoppingToken).GetAwaiter().GetResult();
             isDownloadComplete = true;
             LogDownloadProgress(_request);
         }

@@ -73,12 +73,12 @@ namespace CloudFileTransferService.Services
                 objectList.RemoveAll(x => sucessfulyProcessedFiles.Contains(x.Key));
                 #endregion
                 #region parallel
-                foreach (S3Object getRequest in objectList)
+                foreach (S3Object s3Object in objectList)
                 {
                     cancellationToken.ThrowIfCancellationRequested();
                     try
                     {
-                        string localFilePath = GetLocalFilePath(_downloadPath, _key, getRequest.Key, _isBackupRestoreRequest);
+                        string localFilePath = GetLocalFilePath(_downloadPath, _key, s3Object.Key, _isBackupRestoreRequest);
                         string myFolder = Path.GetDirectoryName(localFilePath);
                         // Create directory for files if it doesnot exists
                         if (!Directory.Exists(myFolder))
@@ -87,9 +87,9 @@ namespace CloudFileTransferService.Services
                         }
 
                         progress(_fileTransferProgress);
-                        _logger.LogInformation($"DownloadFileParallelWithResume: Download started for the file {getRequest.Key}");
-                        await DownloadFileParallelWithResume(getRequest, localFilePath, progress, cancellationToken);
-                        _logger.LogInformation($"DownloadFileParallelWithResume: Download completed for the file {getRequest.Key}");
+                        _logger.LogInformation($"DownloadFileParallelWithResume: Download started for the file {s3Object.Key}");
+                        await DownloadFileParallelWithResume(s3Object, localFilePath, progress, cancellationToken);
+                        _logger.LogInformation($"DownloadFileParallelWithResume: Download completed for the file {s3Object.Key}");
                     }
                     catch (OperationCanceledException)
                     {
@@ -98,7 +98,7 @@ namespace CloudFileTransferService.Services
                     catch (Exception ex)
                     {
                         isDownloadRetry = true;
-                        _logger.LogError(ex, $"JobID : {_fileTransferProgress.Request.JobId} getRequest.Key {getRequest.Key} Error on downloading the file : {getRequest.Key}. Message: {ex.Message}");
+                        _logger.LogError(ex, $"JobID : {_fileTransferProgress.Request.JobId} getRequest.Key {s3Object.Key} Error on downloading the file : {s3Object.Key}. Message: {ex.Message}");
                     }
                 }
                 #endregion
